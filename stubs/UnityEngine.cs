@@ -299,6 +299,7 @@ namespace UnityEngine
     {
         internal static readonly List<Object> PendingDestroy = new List<Object>();
         private static readonly List<Coroutine> Routines = new List<Coroutine>();
+        private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
         public static void RunFrame()
         {
@@ -367,22 +368,25 @@ namespace UnityEngine
         /// <summary>Calls a message method such as Awake or Update, of any visibility.</summary>
         internal static void Send(Component target, string message)
         {
-            for (Type type = target.GetType(); type != null; type = type.BaseType)
+            if (!Messages.TryGetValue((target.GetType(), message), out MethodInfo method))
             {
-                MethodInfo method = type.GetMethod(message,
-                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                    null, Type.EmptyTypes, null);
-                if (method == null)
-                    continue;
-                try
+                for (Type type = target.GetType(); type != null && method == null; type = type.BaseType)
                 {
-                    method.Invoke(target, null);
+                    method = type.GetMethod(message,
+                        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                        null, Type.EmptyTypes, null);
                 }
-                catch (TargetInvocationException e)
-                {
-                    Console.Error.WriteLine(e.InnerException);
-                }
-                return;
+
+                Messages[(target.GetType(), message)] = method;
+            }
+
+            try
+            {
+                method?.Invoke(target, null);
+            }
+            catch (TargetInvocationException e)
+            {
+                Console.Error.WriteLine(e.InnerException);
             }
         }
     }

@@ -9,7 +9,7 @@ using Xunit;
 
 public class GenerateTests
 {
-    private static readonly string[] AllPoses = PassportScreen.Emotes.Select(e => e).Concat(
+    private static readonly string[] AllPoses = PassportScreen.Emotes.Concat(
         Enumerable.Range(1, PassportScreen.Idles).Select(i => "Idle" + i)).ToArray();
 
     [Fact]
