@@ -18,6 +18,13 @@ public static class Host
         return manager;
     }
 
+    /// <summary>Opens or closes the passport, as the game does through isOpen.</summary>
+    public static void Open(PassportManager manager, bool open)
+    {
+        manager.isOpen = open;
+        Engine.RunFrame();
+    }
+
     /// <summary>Invokes onClick of the active button on the active object of that name.</summary>
     public static bool Click(string name)
     {
@@ -61,11 +68,13 @@ public static class Host
 
     public static string Show()
     {
-        if (Panel == null)
+        StickerButton? panel = Panel;
+        if (panel == null)
             return "panel: none";
-        return $"panel: {(Panel.gameObject.activeInHierarchy ? "shown" : "hidden")}\n" +
+        string[] options = Options;
+        return $"panel: {(panel.gameObject.activeInHierarchy ? "shown" : "hidden")}\n" +
                $"label: {Label}\ncaption: {Caption}\nborder: {Border}\n" +
-               $"options: {(Options.Length == 0 ? "(closed)" : string.Join(" | ", Options))}";
+               $"options: {(options.Length == 0 ? "(closed)" : string.Join(" | ", options))}";
     }
 
     private static Transform? Find(string name) =>

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using UnityEngine;
 
 // Reads commands from standard input, one a line, and prints what each one did.
 PassportManager manager = Host.Start();
@@ -17,8 +16,7 @@ while ((line = Console.ReadLine()) != null)
     {
         case "open":
         case "close":
-            manager.isOpen = words[0] == "open";
-            Engine.RunFrame();
+            Host.Open(manager, words[0] == "open");
             Console.WriteLine(manager.isOpen ? "passport open" : "passport closed");
             break;
         case "click":

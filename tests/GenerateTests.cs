@@ -22,8 +22,7 @@ public class GenerateTests
         Assert.EndsWith("/31", Host.Label);
         // A click while it runs starts nothing.
         Assert.True(Host.Click("Generate"));
-        for (int i = 0; i < 1000 && Host.Label.StartsWith("Generando"); i++)
-            Engine.RunFrame();
+        Session.RunWhileGenerating();
         Assert.Single(Regex.Matches(session.Log, "Animator setup"));
 
         Assert.Equal("¡Listo! 31 stickers", Host.Label);

@@ -56,19 +56,23 @@ public sealed class Session : IDisposable
 
     public void Open(bool open)
     {
-        Manager.isOpen = open;
-        Engine.RunFrame();
+        Host.Open(Manager, open);
     }
 
     /// <summary>Clicks Generate and runs frames while it runs; returns the PNG files' names.</summary>
     public string[] Generate()
     {
         Assert.True(Host.Click("Generate"));
-        for (int i = 0; i < 1000 && Host.Label.StartsWith("Generando"); i++)
-            Engine.RunFrame();
+        RunWhileGenerating();
         return Directory.Exists(Out)
             ? Directory.GetFiles(Out, "*.png", SearchOption.AllDirectories).Select(f => Path.GetFileName(f)).OrderBy(n => n).ToArray()
             : Array.Empty<string>();
+    }
+
+    public static void RunWhileGenerating()
+    {
+        for (int i = 0; i < 1000 && Host.Label.StartsWith("Generando"); i++)
+            Engine.RunFrame();
     }
 
     /// <summary>The saved sticker, its rows from the top down.</summary>
