@@ -289,7 +289,10 @@ public class StickerButton : MonoBehaviour
             // The option list is built on first open only.
             EnsureOptions();
             popup.SetActive(true);
-            popup.transform.SetAsLastSibling(); // on top of everything
+            popup.transform.SetAsLastSibling(); // on top of the picker's own children
+            // The list hangs below the picker, so the picker row goes after the border label and
+            // slider, to be drawn over them and take the clicks there.
+            popup.transform.parent.SetAsLastSibling();
         }
         else
         {

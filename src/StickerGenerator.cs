@@ -354,6 +354,9 @@ namespace PeakStickers
                     if (ok) break;
                 }
 
+                // The room left for the outline when the camera is fitted to the character.
+                float outlineShare = (border + 8f) * 2f / res;
+                float margin = Mathf.Max(1.03f, 1f / Mathf.Max(0.25f, 1f - outlineShare));
                 // Non-zero only when a configuration was found and the baseline capture showed the
                 // character.
                 int capturedCovered = 0;
@@ -361,6 +364,8 @@ namespace PeakStickers
                 {
                     ApplyFrameState(useForced);
                     ApplyIsolation(useLayers, useRenderersOff);
+                    // Fitted as each pose is, so a pose that did not apply matches it.
+                    FitCameraToBounds(cam, keep, margin);
                     referencePixels = RenderCapture(cam, rt, tex, savedTarget, clear, ref dualMode);
                     capturedCovered = CountCovered(referencePixels);
                     Plugin.Log.LogInfo($"Capture config: forcedFrame={useForced}, layers={useLayers}, " +
@@ -396,8 +401,6 @@ namespace PeakStickers
                     ApplyIsolation(useLayers, useRenderersOff);
                     // Fit the camera to the character's actual bounds in this frame, leaving room
                     // for the outline, so no pose is cut off.
-                    float outlineShare = (border + 8f) * 2f / res;
-                    float margin = Mathf.Max(1.03f, 1f / Mathf.Max(0.25f, 1f - outlineShare));
                     // Runs after ApplyFrameState on every pose, so each fit starts from the same
                     // frame. When no kept renderer is visible it returns false and that frame is
                     // used unchanged.

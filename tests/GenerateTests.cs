@@ -119,21 +119,14 @@ public class GenerateTests
         Assert.InRange(differing, 0, withBackdrop.Length / 4 / 50);
     }
 
-    [Theory]
-    [InlineData(false, "01_Idle1.png")]
-    [InlineData(true, "00_estatico.png")]
-    public void PosesThatDoNotApply_AreSkipped_ElseTheStaticPoseIsSaved(bool refsEmpty, string saved)
+    [Fact]
+    public void PosesThatDoNotApply_AreSkipped_AndTheStaticPoseIsSaved()
     {
         using var session = Session.ForStickers("SelectedPoses = idles");
         Character.localCharacter = null;
         session.Manager.dummy.anim.runtimeAnimatorController = new RuntimeAnimatorController();
-        if (refsEmpty)
-        {
-            session.Manager.dummy.refs.mainRenderer = null;
-            session.Manager.dummy.refs.AllRenderers = Array.Empty<Renderer>();
-        }
 
-        Assert.Equal(new[] { saved }, session.Generate());
+        Assert.Equal(new[] { "00_estatico.png" }, session.Generate());
         Assert.Equal("¡Listo! 1 stickers", Host.Label);
     }
 

@@ -68,6 +68,10 @@ public class PanelTests
         Assert.Equal(3 + 31, options.Length);
         Assert.Equal(new[] { "Todas (31)", "Solo emotes (23)", "Solo idles (8)", "Wave" }, options.Take(4));
         Assert.Equal(("Bow", "Idle1"), (options[25], options[26]));
+        // A canvas draws, and hands clicks to, the later graphics on top: the list, which hangs
+        // over the border row, comes after the slider.
+        string[] drawn = Host.Panel!.GetComponentsInChildren<Graphic>(false).Select(g => g.name).ToArray();
+        Assert.True(System.Array.IndexOf(drawn, "Options") > System.Array.IndexOf(drawn, "Handle"));
 
         Assert.True(Host.Click("Option1"));
         Assert.Equal("Solo emotes (23)", Host.Caption);
