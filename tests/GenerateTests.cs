@@ -83,7 +83,8 @@ public class GenerateTests
         session.Generate();
 
         var sticker = session.Sticker("01_Wave.png");
-        int[] rows = Enumerable.Range(0, sticker.Height).Where(y => Pixels(sticker).Skip(y * sticker.Width).Take(sticker.Width).Any(p => p.a > 8)).ToArray();
+        var pixels = Pixels(sticker);
+        int[] rows = Enumerable.Range(0, sticker.Height).Where(y => pixels.Skip(y * sticker.Width).Take(sticker.Width).Any(p => p.a > 8)).ToArray();
         int top = rows.First(), bottom = sticker.Height - 1 - rows.Last();
         Assert.Contains("Isolation unavailable", session.Log);
         if (autoCrop)
