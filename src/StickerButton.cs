@@ -332,13 +332,12 @@ public class StickerButton : MonoBehaviour
         // Set before building, so the list is built at most once, even if building throws partway.
         popupBuilt = true;
 
-        IReadOnlyList<(string Key, bool Displayed)> states = StickerGenerator.GetPoseStates();
+        IReadOnlyList<(string Key, bool IsIdle)> states = StickerGenerator.GetPoseStates();
         int emotes = 0;
         int idles = 0;
-        // Displayed true counts as an idle and false as an emote; CaptionFor counts the same way.
-        foreach ((string _, bool displayed) in states)
+        foreach ((string _, bool isIdle) in states)
         {
-            if (displayed)
+            if (isIdle)
             {
                 idles++;
             }
@@ -434,7 +433,7 @@ public class StickerButton : MonoBehaviour
 
     private static string CaptionFor(string key)
     {
-        IReadOnlyList<(string Key, bool Displayed)> states = StickerGenerator.GetPoseStates();
+        IReadOnlyList<(string Key, bool IsIdle)> states = StickerGenerator.GetPoseStates();
         // Empty, whitespace and KeyAll all mean every pose.
         if (string.IsNullOrWhiteSpace(key) || key == KeyAll)
         {
@@ -444,16 +443,16 @@ public class StickerButton : MonoBehaviour
         if (key == KeyEmotes || key == KeyIdles)
         {
             int count = 0;
-            bool wantDisplayed = key == KeyIdles;
-            foreach ((string _, bool displayed) in states)
+            bool wantIdles = key == KeyIdles;
+            foreach ((string _, bool isIdle) in states)
             {
-                if (displayed == wantDisplayed)
+                if (isIdle == wantIdles)
                 {
                     count++;
                 }
             }
 
-            return wantDisplayed ? $"Solo idles ({count})" : $"Solo emotes ({count})";
+            return wantIdles ? $"Solo idles ({count})" : $"Solo emotes ({count})";
         }
 
         // Pose keys match regardless of case, and the caption uses the listed key's spelling. A
