@@ -71,7 +71,7 @@ public class Plugin : BaseUnityPlugin
             true, "Incluir también las 8 variantes de pose idle");
         SampleTimesConfig = Config.Bind(
             "3. Poses", "SampleTimes",
-            "Wave=0.4;Clap=0.4;ThumbsUp=0.5;Flex=0.45;Salute=0.5;Shrug=0.5;Think=0.5;CrossedArms=0.5;ImHere=0.5;Nono=0.5;Panic=0.5;Fist=0.5;PunchFist=0.5;Dance1=0.5;Dance2=0.8;Cinema=0.5;Crashout=0.75;Defeat=0.95;Despair=0.9;Sit=0.92;PlayDead=0.95;BackFlip=0.45;Idle1=0.3;Idle2=0.3;Idle3=0.3;Idle4=0.3;Idle5=0.3;Idle6=0.3;Idle7=0.3;Idle8=0.3",
+            StickerGenerator.DefaultSampleTimes,
             "Frame de muestra (0 a 1) de cada pose. Ejemplo: BackFlip=0.45;PlayDead=0.95");
 
         Log.LogInfo(Name + " loaded!");

@@ -370,7 +370,7 @@ public class StickerButton : MonoBehaviour
         viewport.transform.SetParent(popup.transform, false);
         UiFactory.Stretch((RectTransform)viewport.transform);
         // Rows outside the viewport are clipped.
-        viewport.AddComponent<RectMask2D>(); // tidy clipping
+        viewport.AddComponent<RectMask2D>();
 
         GameObject content = new GameObject("Content", typeof(RectTransform));
         content.transform.SetParent(viewport.transform, false);
@@ -408,8 +408,6 @@ public class StickerButton : MonoBehaviour
         {
             (string key, string text) = options[i];
 
-            RectTransform itemRtOf(Image img) => img.rectTransform;
-
             Image item = UiFactory.NewImage(content.transform, $"Option{i}", new Color(0.16f, 0.16f, 0.2f, 1f));
             GameObject itemObject = item.gameObject;
             LayoutElement layoutElement = itemObject.AddComponent<LayoutElement>();
@@ -420,14 +418,12 @@ public class StickerButton : MonoBehaviour
             itemButton.targetGraphic = item;
 
             TextMeshProUGUI itemLabel = UiFactory.NewLabel(
-                itemRtOf(item), text, 13f, Color.white, TextAlignmentOptions.MidlineLeft, font);
+                item.rectTransform, text, 13f, Color.white, TextAlignmentOptions.MidlineLeft, font);
             UiFactory.Stretch(itemLabel.rectTransform);
             itemLabel.rectTransform.offsetMin = new Vector2(8f, 0f);
             itemLabel.rectTransform.offsetMax = new Vector2(-8f, 0f);
 
-            string capturedKey = key;
-            string capturedText = text;
-            itemButton.onClick.AddListener(() => SelectOption(capturedKey, capturedText));
+            itemButton.onClick.AddListener(() => SelectOption(key, text));
         }
     }
 
@@ -459,7 +455,7 @@ public class StickerButton : MonoBehaviour
         // key that matches nothing falls back to the KeyAll caption.
         foreach ((string itemKey, _) in states)
         {
-            if (string.Equals(itemKey, key, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(itemKey, key, StringComparison.OrdinalIgnoreCase))
             {
                 return StickerGenerator.StateSuffix(itemKey);
             }

@@ -492,9 +492,7 @@ namespace PeakStickers
             finally
             {
                 // Deselect the render texture first so it is never destroyed while still active.
-                RenderTexture activeRt = RenderTexture.active;
-                // Deselected before Release and DestroyImmediate below.
-                if (activeRt != null && activeRt == rt)
+                if (RenderTexture.active == rt)
                     RenderTexture.active = null;
 
                 if (cam != null)
@@ -572,7 +570,7 @@ namespace PeakStickers
                 // the Idle parameter instead.
                 anim.Rebind();
                 anim.Update(0.02f);
-                anim.SetFloat("Idle", (float)p.IdleIndex);
+                anim.SetFloat("Idle", p.IdleIndex);
                 anim.speed = 0f;
                 anim.Update(0.02f);
                 return;
@@ -714,13 +712,13 @@ namespace PeakStickers
         private static List<PoseInfo> FilterBySelection(List<PoseInfo> poses)
         {
             string sel = Plugin.SelectedPosesConfig.Value;
-            if (string.IsNullOrWhiteSpace(sel) || sel == "all")
+            if (string.IsNullOrWhiteSpace(sel) || sel == StickerButton.KeyAll)
                 return poses;
 
             List<PoseInfo> filtered;
-            if (sel == "emotes")
+            if (sel == StickerButton.KeyEmotes)
                 filtered = poses.FindAll(p => !p.IsIdle);
-            else if (sel == "idles")
+            else if (sel == StickerButton.KeyIdles)
                 filtered = poses.FindAll(p => p.IsIdle);
             else
                 filtered = poses.FindAll(p => string.Equals(p.State, sel, StringComparison.OrdinalIgnoreCase));
