@@ -805,13 +805,13 @@ namespace PeakStickers
         // Camera local position for the forced full-body frame.
         private static readonly Vector3 FullBodyLocalPos = new Vector3(0f, 1.05f, 1f);
 
-        private static UnityEngine.Color32[] ReadInto(UnityEngine.RenderTexture rt, UnityEngine.Texture2D tex)
+        private static Color32[] ReadInto(RenderTexture rt, Texture2D tex)
         {
             // ReadPixels reads from the active render texture; the previously active one is
             // restored afterwards. tex must match rt in size.
             RenderTexture saved = RenderTexture.active;
             RenderTexture.active = rt;
-            tex.ReadPixels(new UnityEngine.Rect(0, 0, rt.width, rt.height), 0, 0);
+            tex.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
             RenderTexture.active = saved;
             return tex.GetPixels32();
         }
@@ -847,21 +847,21 @@ namespace PeakStickers
         /// Dual-background capture: renders once over black and once over white, then rebuilds
         /// colour and alpha from the two images (see CombineDual).
         /// </summary>
-        static UnityEngine.Color32[] RenderDual(
-            UnityEngine.Camera cam, UnityEngine.RenderTexture rt, UnityEngine.Texture2D tex,
-            UnityEngine.RenderTexture target0, UnityEngine.Color clear)
+        private static Color32[] RenderDual(
+            Camera cam, RenderTexture rt, Texture2D tex,
+            RenderTexture target0, Color clear)
         {
 
-            cam.backgroundColor = UnityEngine.Color.black;
+            cam.backgroundColor = Color.black;
             cam.targetTexture = rt;
             cam.Render();
             // GetPixels32 returns a new array, so this result survives the second readback into
             // the same texture.
-            UnityEngine.Color32[] onBlack = ReadInto(rt, tex);
+            Color32[] onBlack = ReadInto(rt, tex);
 
-            cam.backgroundColor = UnityEngine.Color.white;
+            cam.backgroundColor = Color.white;
             cam.Render();
-            UnityEngine.Color32[] onWhite = ReadInto(rt, tex);
+            Color32[] onWhite = ReadInto(rt, tex);
 
             cam.targetTexture = target0;
             cam.backgroundColor = clear;
@@ -887,10 +887,10 @@ namespace PeakStickers
         //   =>   alpha = 1 - (cW - cB),  F = cB / alpha
         // The channels are converted to linear light first when the project uses the linear
         // colour space.
-        static UnityEngine.Color32[] CombineDual(UnityEngine.Color32[] black, UnityEngine.Color32[] white)
+        private static Color32[] CombineDual(Color32[] black, Color32[] white)
         {
-            bool linear = UnityEngine.QualitySettings.activeColorSpace == UnityEngine.ColorSpace.Linear;
-            var output = new UnityEngine.Color32[black.Length];
+            bool linear = QualitySettings.activeColorSpace == ColorSpace.Linear;
+            var output = new Color32[black.Length];
             for (int i = 0; i < black.Length; ++i)
             {
                 float bR = ToUnit(black[i].r, linear);
@@ -901,23 +901,23 @@ namespace PeakStickers
                 float cB = ToUnit(white[i].b, linear);
 
                 // clamped so rounding on background pixels cannot go out of range
-                float alR = UnityEngine.Mathf.Clamp01(1f - (cR - bR));
-                float alG = UnityEngine.Mathf.Clamp01(1f - (cG - bG));
-                float alB = UnityEngine.Mathf.Clamp01(1f - (cB - bB));
+                float alR = Mathf.Clamp01(1f - (cR - bR));
+                float alG = Mathf.Clamp01(1f - (cG - bG));
+                float alB = Mathf.Clamp01(1f - (cB - bB));
                 float alpha = (alR + alG + alB) / 3f;
 
                 // pixels with almost no alpha count as background
                 if (alpha < 0.004f)
                 {
-                    output[i] = new UnityEngine.Color32(255, 255, 255, 0);
+                    output[i] = new Color32(255, 255, 255, 0);
                 }
                 else
                 {
-                    byte r = FromUnit(UnityEngine.Mathf.Clamp01(bR / alpha), linear);
-                    byte g = FromUnit(UnityEngine.Mathf.Clamp01(bG / alpha), linear);
-                    byte b = FromUnit(UnityEngine.Mathf.Clamp01(bB / alpha), linear);
-                    byte a = (byte)UnityEngine.Mathf.RoundToInt(alpha * 255f);
-                    output[i] = new UnityEngine.Color32(r, g, b, a);
+                    byte r = FromUnit(Mathf.Clamp01(bR / alpha), linear);
+                    byte g = FromUnit(Mathf.Clamp01(bG / alpha), linear);
+                    byte b = FromUnit(Mathf.Clamp01(bB / alpha), linear);
+                    byte a = (byte)Mathf.RoundToInt(alpha * 255f);
+                    output[i] = new Color32(r, g, b, a);
                 }
             }
             return output;
@@ -932,26 +932,26 @@ namespace PeakStickers
             float f = v / 255f;
             if (!linear)
                 return f;
-            return f <= 0.04045f ? f / 12.92f : UnityEngine.Mathf.Pow((f + 0.055f) / 1.055f, 2.4f);
+            return f <= 0.04045f ? f / 12.92f : Mathf.Pow((f + 0.055f) / 1.055f, 2.4f);
         }
 
         /// <summary>
         /// Convert a unit value back to a byte, applying the sRGB curve when the colour space is
         /// linear.
         /// </summary>
-        static byte FromUnit(float f, bool linear)
+        private static byte FromUnit(float f, bool linear)
         {
             if (!linear)
-                return (byte)UnityEngine.Mathf.RoundToInt(UnityEngine.Mathf.Clamp01(f) * 255f);
-            float c = f <= 0.0031308f ? f * 12.92f : 1.055f * UnityEngine.Mathf.Pow(f, 1f / 2.4f) - 0.055f;
-            return (byte)UnityEngine.Mathf.RoundToInt(UnityEngine.Mathf.Clamp01(c) * 255f);
+                return (byte)Mathf.RoundToInt(Mathf.Clamp01(f) * 255f);
+            float c = f <= 0.0031308f ? f * 12.92f : 1.055f * Mathf.Pow(f, 1f / 2.4f) - 0.055f;
+            return (byte)Mathf.RoundToInt(Mathf.Clamp01(c) * 255f);
         }
 
         /// <summary>
         /// True when any of the 4 corner pixels has alpha, a sign that the render texture did not
         /// keep the transparent background.
         /// </summary>
-        static bool CornersOpaque(UnityEngine.Color32[] px, int size)
+        private static bool CornersOpaque(Color32[] px, int size)
         {
             if (px.Length < size * size) return false;
             // readback origin is bottom-left but corners don't care;
@@ -962,7 +962,7 @@ namespace PeakStickers
         // ---------------- staged capture + framing ----------------
 
         /// <summary>Number of pixels in `px` with alpha > 0.</summary>
-        static int CountCovered(UnityEngine.Color32[] px)
+        private static int CountCovered(Color32[] px)
         {
             int n = 0;
             for (int i = 0; i < px.Length; ++i) { if (px[i].a > 0) n++; }
@@ -971,10 +971,10 @@ namespace PeakStickers
 
         // Sizes the orthographic camera to the visible kept renderers' bounds (times margin) and
         // centres it on them. Returns false when nothing visible was found.
-        static bool FitCameraToBounds(UnityEngine.Camera cam, System.Collections.Generic.HashSet<UnityEngine.Renderer> keep, float margin)
+        private static bool FitCameraToBounds(Camera cam, HashSet<Renderer> keep, float margin)
         {
             bool any = false;
-            UnityEngine.Bounds b = new UnityEngine.Bounds();
+            Bounds b = new Bounds();
             foreach (var r in keep)
             {
                 if (r == null || !r.gameObject.activeInHierarchy || !r.enabled || r.forceRenderingOff) continue;
@@ -983,8 +983,8 @@ namespace PeakStickers
             }
             if (!any || b.size.sqrMagnitude < 1e-6f) return false;
 
-            UnityEngine.Transform t = cam.transform;
-            UnityEngine.Vector3 right = t.right, up = t.up, fwd = t.forward;
+            Transform t = cam.transform;
+            Vector3 right = t.right, up = t.up, fwd = t.forward;
             float mr = 0f, mu = 0f;
             // Projects all eight box corners onto the camera's right and up axes. The larger
             // half-extent sets the orthographic size because the render texture is square.
@@ -992,19 +992,19 @@ namespace PeakStickers
             // below 0.4 are raised to 0.4.
             for (int k = 0; k < 8; ++k)
             {
-                UnityEngine.Vector3 corner = new UnityEngine.Vector3(
+                Vector3 corner = new Vector3(
                     (k & 1) == 0 ? b.min.x : b.max.x,
                     (k & 2) == 0 ? b.min.y : b.max.y,
                     (k & 4) == 0 ? b.min.z : b.max.z);
-                UnityEngine.Vector3 d = corner - b.center;
-                mr = UnityEngine.Mathf.Max(mr, UnityEngine.Mathf.Abs(UnityEngine.Vector3.Dot(d, right)));
-                mu = UnityEngine.Mathf.Max(mu, UnityEngine.Mathf.Abs(UnityEngine.Vector3.Dot(d, up)));
+                Vector3 d = corner - b.center;
+                mr = Mathf.Max(mr, Mathf.Abs(Vector3.Dot(d, right)));
+                mu = Mathf.Max(mu, Mathf.Abs(Vector3.Dot(d, up)));
             }
             // orthographicSize is half the view height, which is why half-extents are used.
-            cam.orthographicSize = UnityEngine.Mathf.Max(0.4f, UnityEngine.Mathf.Max(mr, mu) * margin);
+            cam.orthographicSize = Mathf.Max(0.4f, Mathf.Max(mr, mu) * margin);
             // recenter along view ray so the bounds sits at screen center
-            UnityEngine.Vector3 to = b.center - t.position;
-            float dist = UnityEngine.Vector3.Dot(to, fwd);
+            Vector3 to = b.center - t.position;
+            float dist = Vector3.Dot(to, fwd);
             // Slides the camera within its own view plane so the bounds centre lies on the view
             // axis, keeping the depth along forward. This sets the world position; the finally
             // block restores the local position.
@@ -1018,7 +1018,7 @@ namespace PeakStickers
         /// Crop to the content plus padding, then scale it back up to fill the square frame,
         /// centred on a transparent background. Bilinear resampling keeps edges smooth.
         /// </summary>
-        static UnityEngine.Color32[] CropToFit(UnityEngine.Color32[] px, int size, int pad)
+        private static Color32[] CropToFit(Color32[] px, int size, int pad)
         {
             int minX = size, minY = size, maxX = -1, maxY = -1;
             for (int y = 0; y < size; ++y)
@@ -1053,7 +1053,7 @@ namespace PeakStickers
             if (dw < 1 || dh < 1) return px;
 
             int offX = (size - dw) / 2, offY = (size - dh) / 2;
-            var output = new UnityEngine.Color32[size * size]; // transparent background
+            var output = new Color32[size * size]; // transparent background
 
             for (int dy = 0; dy < dh; ++dy)
             {
@@ -1070,8 +1070,8 @@ namespace PeakStickers
                     int x1 = Mathf.Clamp(x0 + 1, 0, size - 1);
                     float fx = Mathf.Clamp01(sx - x0);
 
-                    UnityEngine.Color32 c00 = px[y0 * size + x0], c10 = px[y0 * size + x1];
-                    UnityEngine.Color32 c01 = px[y1 * size + x0], c11 = px[y1 * size + x1];
+                    Color32 c00 = px[y0 * size + x0], c10 = px[y0 * size + x1];
+                    Color32 c01 = px[y1 * size + x0], c11 = px[y1 * size + x1];
                     // Alpha is interpolated directly; colour is interpolated premultiplied below.
                     float a = Lerp4(c00.a, c10.a, c01.a, c11.a, fx, fy) / 255f;
 
@@ -1087,7 +1087,7 @@ namespace PeakStickers
                         outG = ClampByte(pg / a);
                         outB = ClampByte(pb / a);
                     }
-                    output[(offY + dy) * size + offX + dx] = new UnityEngine.Color32(outR, outG, outB,
+                    output[(offY + dy) * size + offX + dx] = new Color32(outR, outG, outB,
                         (byte)Mathf.Clamp(Mathf.RoundToInt(a * 255f), 0, 255));
                 }
             }
@@ -1110,7 +1110,7 @@ namespace PeakStickers
             byte ClampByte(float v) { return (byte)Mathf.Clamp(Mathf.RoundToInt(v * 255f), 0, 255); }
         }
 
-        private static bool SamePixels(UnityEngine.Color32[] a, UnityEngine.Color32[] b)
+        private static bool SamePixels(Color32[] a, Color32[] b)
         {
             // Different lengths or empty arrays always compare as different.
             if (a.Length != b.Length || a.Length == 0) return false;
