@@ -190,12 +190,12 @@ namespace PeakStickers
 
             // Keep skinned meshes updating even when off screen, so the pose is current for the
             // capture camera.
-            var savedUwo = new List<(SkinnedMeshRenderer r, bool v)>();
+            var savedUpdateWhenOffscreen = new List<(SkinnedMeshRenderer r, bool v)>();
             foreach (Renderer r in keep)
             {
                 if (r is SkinnedMeshRenderer smr)
                 {
-                    savedUwo.Add((smr, smr.updateWhenOffscreen));
+                    savedUpdateWhenOffscreen.Add((smr, smr.updateWhenOffscreen));
                     smr.updateWhenOffscreen = true;
                 }
             }
@@ -219,18 +219,18 @@ namespace PeakStickers
             try
             {
                 // ---- Controller swap: only if a different controller is really available -----
-                RuntimeAnimatorController ac = null;
-                Character lc = Character.localCharacter;
-                if (lc != null && lc.refs != null)
+                RuntimeAnimatorController localController = null;
+                Character localCharacter = Character.localCharacter;
+                if (localCharacter != null && localCharacter.refs != null)
                 {
-                    if (lc.refs.animator != null)
-                        ac = lc.refs.animator.runtimeAnimatorController;
-                    if (ac == null && lc.refs.animations != null)
-                        ac = lc.refs.animations.defaultController;
+                    if (localCharacter.refs.animator != null)
+                        localController = localCharacter.refs.animator.runtimeAnimatorController;
+                    if (localController == null && localCharacter.refs.animations != null)
+                        localController = localCharacter.refs.animations.defaultController;
                 }
-                if (ac != null && ac != origController)
+                if (localController != null && localController != origController)
                 {
-                    anim.runtimeAnimatorController = ac;
+                    anim.runtimeAnimatorController = localController;
                     swapped = true;
                 }
 
@@ -341,14 +341,14 @@ namespace PeakStickers
                 // Takes the first combination in this preference order that some probe showed
                 // covered pixels for. The last entry matches the raw-scene probe, so an unisolated
                 // capture is used only when nothing better rendered.
-                foreach ((bool order_f, bool order_l, bool order_r) in order)
+                foreach ((bool forced, bool layers, bool renderersOff) in order)
                 {
                     foreach (var pr in probes)
                     {
                         if (!pr.Covered) continue;
-                        if (pr.Forced != order_f || pr.Layers != order_l || pr.RenderersOff != order_r) continue;
+                        if (pr.Forced != forced || pr.Layers != layers || pr.RenderersOff != renderersOff) continue;
                         ok = true;
-                        useForced = order_f; useLayers = order_l; useRenderersOff = order_r;
+                        useForced = forced; useLayers = layers; useRenderersOff = renderersOff;
                         break;
                     }
                     if (ok) break;
@@ -442,7 +442,7 @@ namespace PeakStickers
                     int n = ++numSaved;
                     // Two digits up to 99, then more. Poses whose states share a suffix get
                     // different numbers, so files are not overwritten.
-                    string file = Path.Combine(dir, $"{n:00}_{Suffix(pose.State)}.png");
+                    string file = Path.Combine(dir, $"{n:00}_{StateSuffix(pose.State)}.png");
                     File.WriteAllBytes(file, png);
                 }
 
@@ -519,7 +519,7 @@ namespace PeakStickers
                     if (r != null)
                         r.enabled = e;
                 }
-                foreach (var (r, v) in savedUwo)
+                foreach (var (r, v) in savedUpdateWhenOffscreen)
                 {
                     if (r != null)
                         r.updateWhenOffscreen = v;
@@ -590,11 +590,6 @@ namespace PeakStickers
         }
 
         // ---------------- pose list ----------------
-
-        internal static string StateSuffix(string state)
-        {
-            return Suffix(state);
-        }
 
         /// <summary>
         /// Order is fixed emotes, then wheel emotes, then idles. Duplicates are detected by state
@@ -686,7 +681,7 @@ namespace PeakStickers
         /// </summary>
         private static float SampleTime(Dictionary<string, float> times, string state)
         {
-            string name = Suffix(state);
+            string name = StateSuffix(state);
             if (times.TryGetValue(name, out float t))
                 return t;
             if (times.TryGetValue(state, out t))
@@ -698,7 +693,7 @@ namespace PeakStickers
         /// Text after the last underscore: "A_Scout_Idle3" becomes "Idle3". A name with no
         /// underscore is returned whole, and one ending in an underscore gives an empty string.
         /// </summary>
-        private static string Suffix(string state)
+        internal static string StateSuffix(string state)
         {
             int underscore = state.LastIndexOf('_');
             return underscore < 0 ? state : state.Substring(underscore + 1);
@@ -849,7 +844,7 @@ namespace PeakStickers
         /// </summary>
         private static Color32[] RenderDual(
             Camera cam, RenderTexture rt, Texture2D tex,
-            RenderTexture target0, Color clear)
+            RenderTexture savedTarget, Color clear)
         {
 
             cam.backgroundColor = Color.black;
@@ -863,7 +858,7 @@ namespace PeakStickers
             cam.Render();
             Color32[] onWhite = ReadInto(rt, tex);
 
-            cam.targetTexture = target0;
+            cam.targetTexture = savedTarget;
             cam.backgroundColor = clear;
 
             // The flag is static, so this diagnostic is logged once per loaded session, not once
@@ -871,10 +866,10 @@ namespace PeakStickers
             if (!dualDiagLogged)
             {
                 dualDiagLogged = true;
-                bool sameD = SamePixels(onBlack, onWhite);
+                bool identical = SamePixels(onBlack, onWhite);
                 Plugin.Log.LogInfo($"Dual capture diag: blackCovered={CountCovered(onBlack)}/{onBlack.Length}px, " +
-                                   $"whiteCovered={CountCovered(onWhite)}/{onWhite.Length}px, identical={sameD}");
-                if (sameD)
+                                   $"whiteCovered={CountCovered(onWhite)}/{onWhite.Length}px, identical={identical}");
+                if (identical)
                     Plugin.Log.LogError("Black and white renders are identical — " +
                         "RT readback or clear color is not working.");
             }
@@ -896,14 +891,14 @@ namespace PeakStickers
                 float bR = ToUnit(black[i].r, linear);
                 float bG = ToUnit(black[i].g, linear);
                 float bB = ToUnit(black[i].b, linear);
-                float cR = ToUnit(white[i].r, linear);
-                float cG = ToUnit(white[i].g, linear);
-                float cB = ToUnit(white[i].b, linear);
+                float wR = ToUnit(white[i].r, linear);
+                float wG = ToUnit(white[i].g, linear);
+                float wB = ToUnit(white[i].b, linear);
 
                 // clamped so rounding on background pixels cannot go out of range
-                float alR = Mathf.Clamp01(1f - (cR - bR));
-                float alG = Mathf.Clamp01(1f - (cG - bG));
-                float alB = Mathf.Clamp01(1f - (cB - bB));
+                float alR = Mathf.Clamp01(1f - (wR - bR));
+                float alG = Mathf.Clamp01(1f - (wG - bG));
+                float alB = Mathf.Clamp01(1f - (wB - bB));
                 float alpha = (alR + alG + alB) / 3f;
 
                 // pixels with almost no alpha count as background
@@ -1096,16 +1091,16 @@ namespace PeakStickers
 
             float Lerp4(float c00, float c10, float c01, float c11, float fx, float fy)
             {
-                float a = Mathf.Lerp(c00, c10, fx), bq = Mathf.Lerp(c01, c11, fx);
-                return Mathf.Lerp(a, bq, fy);
+                float row0 = Mathf.Lerp(c00, c10, fx), row1 = Mathf.Lerp(c01, c11, fx);
+                return Mathf.Lerp(row0, row1, fy);
             }
             float Lerp4PM(float ra, byte aa, float rb, byte ab, float rc, byte ac, float rd, byte ad, float fx, float fy)
             {
                 // Dividing by 65025 (255*255) yields premultiplied colour in 0..1, and dividing
                 // that by the 0..1 alpha gives the straight colour.
-                float a = Mathf.Lerp(ra * aa / 65025f, rb * ab / 65025f, fx);
-                float bq = Mathf.Lerp(rc * ac / 65025f, rd * ad / 65025f, fx);
-                return Mathf.Lerp(a, bq, fy);
+                float row0 = Mathf.Lerp(ra * aa / 65025f, rb * ab / 65025f, fx);
+                float row1 = Mathf.Lerp(rc * ac / 65025f, rd * ad / 65025f, fx);
+                return Mathf.Lerp(row0, row1, fy);
             }
             byte ClampByte(float v) { return (byte)Mathf.Clamp(Mathf.RoundToInt(v * 255f), 0, 255); }
         }
@@ -1167,18 +1162,18 @@ namespace PeakStickers
                 src[i] = px[i].a;
 
             int roundness = Mathf.Clamp(Plugin.RoundnessConfig.Value, 0, 64);
-            byte[] transparentPixels = new byte[src.Length];
+            byte[] opaqueMask = new byte[src.Length];
             for (int i = 0; i < src.Length; ++i)
-                transparentPixels[i] = src[i] > 6 ? (byte)255 : (byte)0;
+                opaqueMask[i] = src[i] > 6 ? (byte)255 : (byte)0;
 
             // Dilation followed by erosion by the same radius closes gaps and concave corners up
             // to about twice the roundness wide, giving rounder outlines.
             if (roundness > 0)
             {
-                transparentPixels = MaxFilter(transparentPixels, size, roundness, true);
-                transparentPixels = MaxFilter(transparentPixels, size, roundness, false);
-                transparentPixels = MinFilter(transparentPixels, size, roundness, true);
-                transparentPixels = MinFilter(transparentPixels, size, roundness, false);
+                opaqueMask = MaxFilter(opaqueMask, size, roundness, true);
+                opaqueMask = MaxFilter(opaqueMask, size, roundness, false);
+                opaqueMask = MinFilter(opaqueMask, size, roundness, true);
+                opaqueMask = MinFilter(opaqueMask, size, roundness, false);
             }
 
             byte[] dilated;
@@ -1186,7 +1181,7 @@ namespace PeakStickers
             // blur passes soften its edge.
             if (border > 0)
             {
-                dilated = MaxFilter(transparentPixels, size, border, true);
+                dilated = MaxFilter(opaqueMask, size, border, true);
                 dilated = MaxFilter(dilated, size, border, false);
                 // The blur passes also turn the hard 255/0 mask into a short ramp, so the outline
                 // edge is antialiased.
