@@ -2,8 +2,9 @@ using System;
 using System.Globalization;
 
 // Reads commands from standard input, one a line, and prints what each one did.
+const string Commands = "open, close, click NAME, slide VALUE, wait SECONDS, show, quit";
 PassportManager manager = Host.Start();
-Console.WriteLine("commands: open, close, click NAME, slide VALUE, wait SECONDS, show, quit");
+Console.WriteLine("commands: " + Commands);
 string? line;
 while ((line = Console.ReadLine()) != null)
 {
@@ -35,7 +36,7 @@ while ((line = Console.ReadLine()) != null)
         case "quit":
             return;
         default:
-            Console.WriteLine("unknown command; try: open, close, click NAME, slide VALUE, wait SECONDS, show, quit");
+            Console.WriteLine("unknown command; try: " + Commands);
             break;
     }
 }

@@ -26,9 +26,10 @@ public sealed class Session : IDisposable
 
     public string Folder { get; }
     public string Out => Path.Combine(Folder, "out");
-    public string Config => File.ReadAllText(Path.Combine(Folder, "brilevan.PeakStickers.cfg"));
+    public string Config => File.ReadAllText(ConfigFile);
     public string Log => log.ToString();
     public PassportManager Manager { get; private set; } = null!;
+    private string ConfigFile => Path.Combine(Folder, "brilevan.PeakStickers.cfg");
 
     /// <summary>Stickers at the smallest resolution, saved under Out, with the passport open.</summary>
     public static Session ForStickers(params string[] settings)
@@ -48,7 +49,7 @@ public sealed class Session : IDisposable
         {
             string[] lines = Config.Split('\n').Select(line =>
                 settings.FirstOrDefault(s => line.StartsWith(s.Split('=')[0].Trim() + " =")) ?? line).ToArray();
-            File.WriteAllText(Path.Combine(Folder, "brilevan.PeakStickers.cfg"), string.Join("\n", lines));
+            File.WriteAllText(ConfigFile, string.Join("\n", lines));
         }
 
         Manager = Host.Start();
